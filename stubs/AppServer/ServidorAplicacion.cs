@@ -21,6 +21,8 @@ namespace AppServer
         static readonly string ns = typeof(IKNmFncioWCF).GetCustomAttribute<ServiceContractAttribute>().Namespace;
         static readonly Type[] tipos = new[] { typeof(object[]) };
         static readonly Dictionary<string, MethodInfo> operaciones = new Dictionary<string, MethodInfo>();
+        // The sessions share one database connection: one request runs at a time.
+        static readonly object turno = new object();
 
         static ServidorAplicacion()
         {
@@ -43,7 +45,6 @@ namespace AppServer
         /// </summary>
         public static int Iniciar(int puerto, string usuario, string clave, int segundosInactividad)
         {
-            Sesion.Preparar();
             TcpListener escucha = new TcpListener(IPAddress.Loopback, puerto);
             escucha.Start();
             new Thread(() =>
@@ -136,7 +137,7 @@ namespace AppServer
                             valores[i] = new DataContractSerializer(Tipo(parametros[i]), parametros[i].Name, ns, tipos).ReadObject(lector);
                 }
                 object resultado;
-                lock (tipos)
+                lock (turno)
                     resultado = metodo.Invoke(sesion, valores);
                 respuesta = Message.CreateMessage(pedido.Version, metodo.GetCustomAttribute<OperationContractAttribute>().ReplyAction,
                     new Cuerpo(metodo, resultado, valores));

@@ -11,7 +11,7 @@ namespace AppServer
 {
     class Sesion : IKNmFncioWCF
     {
-        static SqliteConnection bd;
+        static readonly SqliteConnection bd = Abrir();
         readonly string usuario;
         readonly string clave;
 
@@ -23,12 +23,14 @@ namespace AppServer
             this.clave = clave;
         }
 
-        public static void Preparar()
+        static SqliteConnection Abrir()
         {
-            if (bd != null) return;
-            bd = new SqliteConnection("Data Source=:memory:");
-            bd.Open();
-            Comando("create table bitacora (operacion, dato)").ExecuteNonQuery();
+            SqliteConnection conexion = new SqliteConnection("Data Source=:memory:");
+            conexion.Open();
+            SqliteCommand comando = conexion.CreateCommand();
+            comando.CommandText = "create table bitacora (operacion, dato)";
+            comando.ExecuteNonQuery();
+            return conexion;
         }
 
         static SqliteCommand Comando(string sql, params object[] valores)
