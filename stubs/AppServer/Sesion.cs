@@ -11,7 +11,7 @@ namespace AppServer
 {
     class Sesion : IKNmFncioWCF
     {
-        static readonly SqliteConnection bd = Abrir();
+        static readonly SqliteConnection bd = new SqliteConnection("Data Source=:memory:");
         readonly string usuario;
         readonly string clave;
 
@@ -23,14 +23,10 @@ namespace AppServer
             this.clave = clave;
         }
 
-        static SqliteConnection Abrir()
+        static Sesion()
         {
-            SqliteConnection conexion = new SqliteConnection("Data Source=:memory:");
-            conexion.Open();
-            SqliteCommand comando = conexion.CreateCommand();
-            comando.CommandText = "create table bitacora (operacion, dato)";
-            comando.ExecuteNonQuery();
-            return conexion;
+            bd.Open();
+            Comando("create table bitacora (operacion, dato)").ExecuteNonQuery();
         }
 
         static SqliteCommand Comando(string sql, params object[] valores)
