@@ -34,21 +34,22 @@ namespace KNmFncioBD
         private void InicializaServer()
         {
             Set_Appserver(g_valueA, g_valueB);
-            // If this login itself hits a communication error or timeout, ProgramLogin returns 0
-            // rather than throwing. No exception is raised here then, and the caller goes on to
-            // repeat its request on the new channel.
+            // If this login itself hits a communication error or timeout, ProgramLogin returns 1
+            // with that error's text, which is raised here like a refused login.
             if (this.ProgramLogin(g_data_in, out g_data_out, out g_Txterror) == 1)
                 throw new System.Runtime.InteropServices.COMException(g_Txterror); 
         }
 
         /// <summary>
         /// Keeps both values so InicializaServer can rebuild an equivalent channel after a failure.
-        /// Each call replaces the channel that every later request uses.
+        /// Each call replaces the channel that every later request uses, and aborts the one before.
         /// </summary>
         public void Set_Appserver(string valueA, string valueB)
         {
             g_valueA = valueA;
             g_valueB = valueB;
+            if (com != null)
+                ((ICommunicationObject)com).Abort();
             com = new ServiceWrapper<ServiceReference.IKNmFncioWCF>(valueA, valueB).Channel;
         }
 
@@ -79,12 +80,11 @@ namespace KNmFncioBD
                 if (returnData == null) { return (object)System.DBNull.Value; }
                 return returnData;
             }
-            catch (TimeoutException)
+            catch (TimeoutException erx)
             {
                 InicializaServer();
-                returnData = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
-                if (returnData == null) { return (object)System.DBNull.Value; }
-                return returnData;
+                // The server may already have applied the delta, so it is not sent again.
+                throw new System.Runtime.InteropServices.COMException(erx.GetType().FullName + Message);
             }
             catch (Exception erx)
             {
@@ -295,12 +295,12 @@ namespace KNmFncioBD
             catch (CommunicationException erx)
             {
                 p_data_out = (object)0; p_txtError = erx.Message;
-                return 0;
+                return 1;
             }
             catch (TimeoutException erx)
             {
                 p_data_out = (object)0; p_txtError = erx.Message;
-                return 0;
+                return 1;
             }
             catch (Exception erx)
             {
@@ -490,13 +490,11 @@ namespace KNmFncioBD
                 pDataOUT = (object)arOut;
                 return Resultado;
             }
-            catch (TimeoutException)
+            catch (TimeoutException erx)
             {
                 InicializaServer();
-                Object[] ar = (Object[])pDataIN;
-                int Resultado = com.EjecutarSQL(ar, out object[] arOut, out pStError);
-                pDataOUT = (object)arOut;
-                return Resultado;
+                // The server may already have run the statement, so it is not run again.
+                throw new System.Runtime.InteropServices.COMException(erx.GetType().FullName + "  " + Message);
             }
             catch (Exception erx)
             {
@@ -513,8 +511,9 @@ namespace KNmFncioBD
         #region IDisposable Members
 
         /// <summary>
-        /// Close on a faulted channel throws, so a faulted channel is aborted instead. Only the
-        /// current channel is released.
+        /// Close on a faulted channel throws, so a faulted channel is aborted instead, as is one
+        /// whose Close fails because the server already dropped the session. Only the current
+        /// channel is released.
         /// </summary>
         public void Dispose()
         {
@@ -523,7 +522,8 @@ namespace KNmFncioBD
                 if (((ICommunicationObject)com).State == CommunicationState.Faulted)
                     ((ICommunicationObject)com).Abort();
                 else
-                    ((ICommunicationObject)com).Close();
+                    try { ((ICommunicationObject)com).Close(); }
+                    catch (CommunicationException) { ((ICommunicationObject)com).Abort(); }
             }
         }
         #endregion

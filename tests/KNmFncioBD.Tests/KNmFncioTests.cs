@@ -1,5 +1,7 @@
 using System;
+using System.Reflection;
 using System.Runtime.InteropServices;
+using System.ServiceModel;
 using System.Threading;
 using AppServer;
 using KNmFncioBD;
@@ -44,6 +46,19 @@ namespace KNmFncioBD.Tests
             return cliente;
         }
 
+        /// <summary>
+        /// Creates a table whose every insert runs for about a second, and shortens the timeout of
+        /// the client's channel below that: the server applies the insert after the call timed out.
+        /// </summary>
+        static void TablaLenta(KNmFncio cliente, string tabla)
+        {
+            Sql(cliente, "create table " + tabla + " (codigo, nombre)");
+            Sql(cliente, "create trigger " + tabla + "_lento after insert on " + tabla + " begin select count(*) from " +
+                "(with recursive c(x) as (select 1 union all select x + 1 from c where x < 5000000) select x from c); end");
+            object canal = typeof(KNmFncio).GetField("com", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(cliente);
+            ((IContextChannel)canal).OperationTimeout = TimeSpan.FromMilliseconds(250);
+        }
+
         [Fact]
         public void ProgramLogin_RechazoYFallaDelServidorAntesDeIngresar()
         {
@@ -66,6 +81,11 @@ namespace KNmFncioBD.Tests
 
             Assert.Equal(1, cliente.EjecutarSQL(new object[] { "selec mal" }, out object salida, out string error));
             Assert.Contains("syntax error", error);
+
+            // A statement that timed out after the server ran it is not run again.
+            TablaLenta(cliente, "lenta_sql");
+            Assert.Throws<COMException>(() => cliente.EjecutarSQL(new object[] { "insert into lenta_sql values (1, 'Ana')" }, out salida, out error));
+            Assert.Equal(new object[] { new object[] { 1L } }, Sql(cliente, "select count(*) from lenta_sql"));
         }
 
         [Fact]
@@ -83,6 +103,11 @@ namespace KNmFncioBD.Tests
             Assert.Equal(new object[] { new object[] { 1L, "Ana" } }, filas);
             Assert.Equal(1, cuantos);
             Assert.Equal("", parametros);
+
+            // A delta that timed out after the server applied it is not sent again.
+            TablaLenta(cliente, "lenta_delta");
+            Assert.Throws<COMException>(() => cliente.AS_ApplyUpdates("lenta_delta", delta, -1, out errores, ref dueno));
+            Assert.Equal(new object[] { new object[] { 2L } }, Sql(cliente, "select count(*) from lenta_delta"));
         }
 
         [Fact]
@@ -163,6 +188,8 @@ namespace KNmFncioBD.Tests
             Thread.Sleep(1500);
             COMException falla = Assert.Throws<COMException>(() => cliente.Generic(new object[] { 1 }, out _));
             Assert.EndsWith("El tiempo de inactividad ha sido superado, por favor ingrese nuevamente", falla.Message);
+            // A session that the server dropped is released without an error.
+            cliente.Dispose();
         }
 
         [Fact]
