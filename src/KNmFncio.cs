@@ -66,7 +66,7 @@ namespace KNmFncioBD
             {
                 returnData = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
                 // COM callers get DBNull instead of a null reference for an empty result.
-                if (returnData == null) { return (object)System.DBNull.Value; } 
+                if (returnData == null) { return System.DBNull.Value; } 
                 return returnData;
             }
             catch (FaultException erx)
@@ -77,7 +77,7 @@ namespace KNmFncioBD
             {
                 InicializaServer();
                 returnData = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
-                if (returnData == null) { return (object)System.DBNull.Value; }
+                if (returnData == null) { return System.DBNull.Value; }
                 return returnData;
             }
             catch (TimeoutException erx)
@@ -285,7 +285,7 @@ namespace KNmFncioBD
                 g_data_in = p_data_in;
                 Object[] ar = (Object[])p_data_in;
                 int Resultado = com.ProgramLogin(ar, out Object[] arOut, out p_txtError);
-                p_data_out = (object)arOut;
+                p_data_out = arOut;
                 return Resultado;
             }
             catch (FaultException erx)
@@ -294,12 +294,12 @@ namespace KNmFncioBD
             }
             catch (CommunicationException erx)
             {
-                p_data_out = (object)0; p_txtError = erx.Message;
+                p_data_out = 0; p_txtError = erx.Message;
                 return 1;
             }
             catch (TimeoutException erx)
             {
-                p_data_out = (object)0; p_txtError = erx.Message;
+                p_data_out = 0; p_txtError = erx.Message;
                 return 1;
             }
             catch (Exception erx)
@@ -322,7 +322,7 @@ namespace KNmFncioBD
             try
             {
                 int Resultado = com.Generic(ar, out Object[] arOut);
-                pDataOUT = (object)arOut;
+                pDataOUT = arOut;
                 return Resultado;
             }
             catch (FaultException erx)
@@ -397,7 +397,7 @@ namespace KNmFncioBD
             {
                 object[] ar = (object[])pArrPrograma;
                 com.BuscarPathProgramaArreglo(ar, pStParams, pStTipUsua, pStCodUsua, out object[] arOut);
-                pDataOUT = (object)arOut;
+                pDataOUT = arOut;
                 return;
             }
             catch (FaultException erx)
@@ -475,7 +475,7 @@ namespace KNmFncioBD
             {
                 Object[] ar = (Object[])pDataIN;
                 int Resultado = com.EjecutarSQL(ar, out object[] arOut, out pStError);
-                pDataOUT = (object)arOut;
+                pDataOUT = arOut;
                 return Resultado;
             }
             catch (FaultException erx)
@@ -487,7 +487,7 @@ namespace KNmFncioBD
                 InicializaServer();
                 Object[] ar = (Object[])pDataIN;
                 int Resultado = com.EjecutarSQL(ar, out object[] arOut, out pStError);
-                pDataOUT = (object)arOut;
+                pDataOUT = arOut;
                 return Resultado;
             }
             catch (TimeoutException erx)
