@@ -339,7 +339,7 @@ namespace KNmFncioBD
             }
             catch (Exception erx)
             {
-                throw new System.Runtime.InteropServices.COMException(erx.GetType().FullName + erx.Message); ;
+                throw new System.Runtime.InteropServices.COMException(erx.GetType().FullName + erx.Message);
             }
         }
 
@@ -398,7 +398,6 @@ namespace KNmFncioBD
                 object[] ar = (object[])pArrPrograma;
                 com.BuscarPathProgramaArreglo(ar, pStParams, pStTipUsua, pStCodUsua, out object[] arOut);
                 pDataOUT = arOut;
-                return;
             }
             catch (FaultException erx)
             {
@@ -423,8 +422,7 @@ namespace KNmFncioBD
             try
             {
                 Object[] ar = (Object[])pDataIN;
-                int Resultado = com.GenerarRMT(ar);
-                return Resultado;
+                return com.GenerarRMT(ar);
             }
             catch (FaultException erx)
             {
