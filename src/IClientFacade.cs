@@ -16,7 +16,7 @@ namespace KNmFncioBD
     [Guid( "04665617-0368-4F17-A4F7-69CED7FAA701")]
     public interface IClientFacade
     {
-        void Set_Appserver(string valueA, string valueB);
+        void Set_Appserver(string servidor, string puerto);
         int ProgramLogin(Object p_data_in, out Object p_data_out, out string p_txtError);
         int Generic(Object pDataIN, out Object pDataOUT);
         DateTime BuscarFechaServidor();

@@ -19,8 +19,8 @@ namespace KNmFncioBD
         private object g_data_in;
         private object g_data_out;
         private string g_Txterror;
-        private string g_valueA;
-        private string g_valueB;
+        private string g_servidor;
+        private string g_puerto;
         public KNmFncio()
         {
         }
@@ -33,7 +33,7 @@ namespace KNmFncioBD
         /// </summary>
         private void InicializaServer()
         {
-            Set_Appserver(g_valueA, g_valueB);
+            Set_Appserver(g_servidor, g_puerto);
             // If this login itself hits a communication error or timeout, ProgramLogin returns 1
             // with that error's text, which is raised here like a refused login.
             if (this.ProgramLogin(g_data_in, out g_data_out, out g_Txterror) == 1)
@@ -44,13 +44,13 @@ namespace KNmFncioBD
         /// Keeps both values so InicializaServer can rebuild an equivalent channel after a failure.
         /// Each call replaces the channel that every later request uses, and aborts the one before.
         /// </summary>
-        public void Set_Appserver(string valueA, string valueB)
+        public void Set_Appserver(string servidor, string puerto)
         {
-            g_valueA = valueA;
-            g_valueB = valueB;
+            g_servidor = servidor;
+            g_puerto = puerto;
             if (com != null)
                 ((ICommunicationObject)com).Abort();
-            com = new ServiceWrapper<ServiceReference.IKNmFncioWCF>(valueA, valueB).Channel;
+            com = new ServiceWrapper<ServiceReference.IKNmFncioWCF>(servidor, puerto).Channel;
         }
 
         #region Midas.IAppServerConnector
