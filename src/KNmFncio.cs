@@ -53,7 +53,7 @@ namespace KNmFncioBD
             com = new ServiceWrapper<ServiceReference.IKNmFncioWCF>(servidor, puerto).Channel;
         }
 
-        #region Midas.IAppServerConnector
+        #region Midas.IAppServer Members
 
         /*
          * AS_* Methods
@@ -272,7 +272,7 @@ namespace KNmFncioBD
             }
         }
 
-        #endregion Midas.IAppServerConnector
+        #endregion Midas.IAppServer Members
 
         #region IClientFacade Members
 
